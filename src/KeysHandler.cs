@@ -431,7 +431,7 @@ namespace CyreZo
                     keySize != SizeOfKey.TwoThousandFourtyEight && keySize != SizeOfKey.FourThousandNinetySix && keySize != SizeOfKey.EightThousandOneNinetyTwo &&
                     keySize != SizeOfKey.SixteenThousandThreeEightyFour)
                     throw new ApplicationException("Invalid key size. Only 384, 512, 1024, 2048, 4096, 8192 or 16384 are allowed.");
-                asymmAlg = new RSACryptoServiceProvider(parameters);
+                asymmAlg = new RSACryptoServiceProvider((int)keySize, parameters);
             }
 
             // Create a new instance of the key properties class with all the info about the new key.
