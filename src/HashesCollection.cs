@@ -200,6 +200,7 @@ namespace CyreZo
             try
             {
                 formatter = new BinaryFormatter();
+                formatter.Binder = new CollectionsBinder();
                 reader = new StreamReader(Path.Combine( sourcePath,"HC.bdt"));
                 col = (HashesCollection)formatter.Deserialize(reader.BaseStream);
 
@@ -226,6 +227,7 @@ namespace CyreZo
             try
             {
                 formatter = new BinaryFormatter();
+                formatter.Binder = new CollectionsBinder();
                 reader = new StreamReader(Path.Combine( sourcePath,"HC.bdt"));
                 cs = new CryptoStream(reader.BaseStream, symmKey.CreateDecryptor(symmKey.Key, symmKey.IV), CryptoStreamMode.Read);
                 col = (HashesCollection)formatter.Deserialize(cs);

@@ -199,6 +199,7 @@ namespace CyreZo
             try
             {
                 formatter = new BinaryFormatter();
+                formatter.Binder = new CollectionsBinder();
                 reader = new StreamReader(Path.Combine( sourcePath,"KC.bdt"));
                 col = (KeysCollection)formatter.Deserialize(reader.BaseStream);
 
@@ -231,6 +232,7 @@ namespace CyreZo
             try
             {
                 formatter = new BinaryFormatter();
+                formatter.Binder = new CollectionsBinder();
                 reader = new StreamReader(Path.Combine( sourcePath,"KC.bdt"));
                 cs = new CryptoStream(reader.BaseStream, symmKey.CreateDecryptor(symmKey.Key, symmKey.IV), CryptoStreamMode.Read);
                 col = (KeysCollection)formatter.Deserialize(cs);

@@ -1,5 +1,8 @@
 using System;
+using System.Collections;
 using System.IO;
+using System.Runtime.Serialization;
+using System.Runtime.Serialization.Formatters.Binary;
 using System.Security.Cryptography;
 using System.Text;
 using Xunit;
@@ -142,6 +145,9 @@ namespace CyreZo.Tests
             new KeysHandler(entropy).LoadLocalCollections(folder, ref keys, ref hashes);
 
             assertCollectionsCameBack(keys, hashes);
+            using (FileStream file = File.Create(Path.Combine(folder, "HC.bdt")))
+                new BinaryFormatter().Serialize(file, new ArrayList());
+            Assert.Throws<SerializationException>(() => handler.LoadLocalCollections(folder, ref keys, ref hashes));
         }
 
         [Fact]
