@@ -575,8 +575,16 @@ namespace CyreZo
             }
             finally
             {
-                if (encStream != null)
-                    encStream.Close();
+                try
+                {
+                    if (encStream != null)
+                        encStream.Close();
+                }
+                finally
+                {
+                    if (streamWriter != null)
+                        streamWriter.BaseStream.Close();
+                }
             }
         }
 
@@ -605,8 +613,16 @@ namespace CyreZo
             }
             finally
             {
-                if (decStream != null)
-                    decStream.Close();
+                try
+                {
+                    if (decStream != null)
+                        decStream.Close();
+                }
+                finally
+                {
+                    if (streamReader != null)
+                        streamReader.BaseStream.Close();
+                }
             }
             return desObject;
         }
@@ -748,12 +764,20 @@ namespace CyreZo
 
             // Load decrypting parameters
             StreamReader reader = new StreamReader(Path.Combine(sourcePath, "SK.bdt"), Encoding.ASCII);
-            byte[] encryptedIV = Convert.FromBase64String(reader.ReadLine());
-            byte[] encryptedSR = Convert.FromBase64String(reader.ReadLine());
+            byte[] encryptedIV;
+            byte[] encryptedSR;
+            try
+            {
+                encryptedIV = Convert.FromBase64String(reader.ReadLine());
+                encryptedSR = Convert.FromBase64String(reader.ReadLine());
 
-            encryptedIV = this.decryptUsingAsymmKey(privateKey, encryptedIV);
-            encryptedSR = this.decryptUsingAsymmKey(privateKey, encryptedSR);
-            reader.Close();
+                encryptedIV = this.decryptUsingAsymmKey(privateKey, encryptedIV);
+                encryptedSR = this.decryptUsingAsymmKey(privateKey, encryptedSR);
+            }
+            finally
+            {
+                reader.Close();
+            }
 
             RijndaelManaged symmKey = new RijndaelManaged();
             symmKey.IV = encryptedIV;
