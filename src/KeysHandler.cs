@@ -322,8 +322,8 @@ namespace CyreZo
                 }
                 else if (keyEncoding == Encoding.UTF8) 
                     {
-                        if (initVector.Length != 16)
-                            throw new ApplicationException("Invalid initial vector length. Must be equal to 16 characters.");
+                        if (Encoding.UTF8.GetByteCount(initVector) != 16)
+                            throw new ApplicationException("Invalid initial vector length. Must be equal to 16 bytes.");
                         initVectorBytes = Encoding.UTF8.GetBytes(initVector);
                         saltValueBytes = Encoding.UTF8.GetBytes(saltValue);
                     } 
