@@ -23,7 +23,7 @@ namespace CyreZo
         /// <param name="value">the hash properties object</param>
         public void Add(String key, HashProperties value)
         {
-            base.Dictionary.Add((Object)key, (Object)value);
+            base.Dictionary.Add(key, value);
         }
 
 
@@ -34,7 +34,7 @@ namespace CyreZo
         {
             get
             {
-                return (HashProperties)base.Dictionary[(Object)key];
+                return (HashProperties)base.Dictionary[key];
             }
         }
 
@@ -45,7 +45,7 @@ namespace CyreZo
         /// <returns>a Boolean; true if found </returns>
         public bool Contains(String key)
         {
-            return base.Dictionary.Contains((Object)key);
+            return base.Dictionary.Contains(key);
         }
 
         /// <summary>
@@ -54,7 +54,7 @@ namespace CyreZo
         /// <param name="key">key to be removed</param>
         public void Remove(String key)
         {
-            base.Dictionary.Remove((Object)key);
+            base.Dictionary.Remove(key);
         }
 
 

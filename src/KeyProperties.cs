@@ -94,7 +94,7 @@ namespace CyreZo
             {
                 AsymmetricAlgorithm rsaProvider;
                 rsaProvider = new RSACryptoServiceProvider();
-                ((RSACryptoServiceProvider)rsaProvider).FromXmlString((string)keyProps.reservedValue);
+                rsaProvider.FromXmlString((string)keyProps.reservedValue);
                 XmlDocument xmlDoc = new XmlDocument();
                 xmlDoc.LoadXml(rsaProvider.ToXmlString(includePrivate));
                 xmlDoc.Save(Path.Combine( pathOfData,"RSAKeys.xml"));
@@ -117,7 +117,7 @@ namespace CyreZo
 
 
             AsymmetricAlgorithm rsaProvider = new RSACryptoServiceProvider();
-            ((RSACryptoServiceProvider)rsaProvider).FromXmlString(xmlDoc.InnerXml);
+            rsaProvider.FromXmlString(xmlDoc.InnerXml);
 
             keyPropObj = new KeyProperties(HashAlgorithms.None, KeyAlgorithms.RSA, null, null, null, rsaProvider.ToXmlString(includePrivateKey));
             

@@ -21,7 +21,7 @@ namespace CyreZo
         /// <param name="value">the key's properties object</param>
         public void Add(String key, KeyProperties value)
         {
-            base.Dictionary.Add((Object)key, (Object)value);
+            base.Dictionary.Add(key, value);
         }
 
 
@@ -34,7 +34,7 @@ namespace CyreZo
         {
             get
             {
-                return (KeyProperties)base.Dictionary[(Object)key];
+                return (KeyProperties)base.Dictionary[key];
             }
         }
 
@@ -45,7 +45,7 @@ namespace CyreZo
         /// <returns>True if exists, false otherwise</returns>
         public bool Contains(String key)
         {
-            return base.Dictionary.Contains((Object)key);
+            return base.Dictionary.Contains(key);
         }
 
         /// <summary>
@@ -54,7 +54,7 @@ namespace CyreZo
         /// <param name="key">key to be removed</param>
         public void Remove(String key)
         {
-            base.Dictionary.Remove((Object)key);
+            base.Dictionary.Remove(key);
         }
 
         /// <summary>

@@ -120,7 +120,7 @@ namespace CyreZo
             if (keyProps.KeyAlgorithm == KeyAlgorithms.RSA)
             {
                 asymmetricAlgorithm = new RSACryptoServiceProvider();
-                ((RSACryptoServiceProvider)asymmetricAlgorithm).FromXmlString((string)keyProps.Reserved);
+                asymmetricAlgorithm.FromXmlString((string)keyProps.Reserved);
                 result = ((RSACryptoServiceProvider)asymmetricAlgorithm).Encrypt(source, false);
             }
 
@@ -240,7 +240,7 @@ namespace CyreZo
             if (keyProps.KeyAlgorithm == KeyAlgorithms.RSA)
             {
                 asymmetricAlgorithm = new RSACryptoServiceProvider();
-                ((RSACryptoServiceProvider)asymmetricAlgorithm).FromXmlString((string)keyProps.Reserved);
+                asymmetricAlgorithm.FromXmlString((string)keyProps.Reserved);
                 result = ((RSACryptoServiceProvider)asymmetricAlgorithm).Decrypt(source, false);
             }
 
@@ -540,7 +540,7 @@ namespace CyreZo
             else if (encEncoding == Encoding.Unicode)
                 {
                     sourceBytes = this.Encrypt(key, Encoding.Unicode.GetBytes(source));
-                    result = Convert.ToBase64String(sourceBytes); ;
+                    result = Convert.ToBase64String(sourceBytes);
                 }
                 else if (encEncoding == Encoding.UTF8)
                     {
