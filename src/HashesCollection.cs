@@ -164,9 +164,7 @@ namespace CyreZo
                 ms = new MemoryStream();
                 formatter.Serialize(ms, col);
                 
-                byte[] toBeSaved = new byte[ms.Length];
-
-                toBeSaved = ms.ToArray();
+                byte[] toBeSaved = ms.ToArray();
 
                 toBeSaved = prtcr.Encrypt(toBeSaved, entropy);
                 ms.Flush();

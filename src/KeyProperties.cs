@@ -92,8 +92,7 @@ namespace CyreZo
 
             if (keyProps.keyAlgo == KeyAlgorithms.RSA)
             {
-                AsymmetricAlgorithm rsaProvider;
-                rsaProvider = new RSACryptoServiceProvider();
+                AsymmetricAlgorithm rsaProvider = new RSACryptoServiceProvider();
                 rsaProvider.FromXmlString((string)keyProps.reservedValue);
                 XmlDocument xmlDoc = new XmlDocument();
                 xmlDoc.LoadXml(rsaProvider.ToXmlString(includePrivate));
@@ -110,8 +109,6 @@ namespace CyreZo
         public static KeyProperties LoadRSAKeys(string pathOfData, bool includePrivateKey)
         {
 
-            KeyProperties keyPropObj = null;
-
             XmlDocument xmlDoc = new XmlDocument();
             xmlDoc.Load(Path.Combine( pathOfData,"RSAKeys.xml"));
 
@@ -119,9 +116,7 @@ namespace CyreZo
             AsymmetricAlgorithm rsaProvider = new RSACryptoServiceProvider();
             rsaProvider.FromXmlString(xmlDoc.InnerXml);
 
-            keyPropObj = new KeyProperties(HashAlgorithms.None, KeyAlgorithms.RSA, null, null, null, rsaProvider.ToXmlString(includePrivateKey));
-            
-            return keyPropObj;
+            return new KeyProperties(HashAlgorithms.None, KeyAlgorithms.RSA, null, null, null, rsaProvider.ToXmlString(includePrivateKey));
         }
 
     }

@@ -304,7 +304,6 @@ namespace CyreZo
             byte[] initVectorBytes;
             byte[] saltValueBytes;
             PasswordDeriveBytes passwordDeriveBytes;
-            int keySizeAsInt = (int)keySize;
             
             if (keyEncoding == Encoding.ASCII)
             {
@@ -349,7 +348,7 @@ namespace CyreZo
                 default:
                     throw new ApplicationException("Invalid hash algorithm.");
             }
-            byte[] keyBytes = passwordDeriveBytes.GetBytes(keySizeAsInt / 8);
+            byte[] keyBytes = passwordDeriveBytes.GetBytes((int)keySize / 8);
 
             // Create a new instance of the Key Properties class with all info about the new key.
             // The key itself is placed in both encryptionkey and privatekey placeholders. This is a password-derived key, and no
