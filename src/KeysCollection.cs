@@ -159,13 +159,13 @@ namespace CyreZo
             try
             {
                 formatter = new BinaryFormatter();
-                KeysProtector prtcr = new KeysProtector(Store.USE_USER_STORE);
+                KeysProtector protector = new KeysProtector(Store.USE_USER_STORE);
                 ms = new MemoryStream();
                 formatter.Serialize(ms, col);
                 
                 byte[] toBeSaved = ms.ToArray();
 
-                toBeSaved = prtcr.Encrypt(toBeSaved, entropy);
+                toBeSaved = protector.Encrypt(toBeSaved, entropy);
                 ms.Flush();
                 fs = new FileStream(Path.Combine( pathOfData,"KC.bdt"), FileMode.Create, FileAccess.Write);
                 fs.Write(toBeSaved, 0, toBeSaved.Length);
@@ -270,12 +270,12 @@ namespace CyreZo
                 if (File.Exists(Path.Combine( pathOfData,"KC.bdt")))
                 {
                     formatter = new BinaryFormatter();
-                    KeysProtector prtcr = new KeysProtector(Store.USE_USER_STORE);
+                    KeysProtector protector = new KeysProtector(Store.USE_USER_STORE);
                     fs = new FileStream(Path.Combine( pathOfData,"KC.bdt"), FileMode.OpenOrCreate , FileAccess.Read);
 
                     byte[] fileContents = new byte[fs.Length];
                     fs.Read(fileContents, 0, (int)fs.Length);
-                    fileContents = prtcr.Decrypt(fileContents, entropy);
+                    fileContents = protector.Decrypt(fileContents, entropy);
                     ms = new MemoryStream(fileContents);
                     col = (KeysCollection)formatter.Deserialize(ms);
                 }

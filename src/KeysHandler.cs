@@ -25,16 +25,16 @@ namespace CyreZo
             byte[] result = null;
 
             // Create an instance of Rijndael to perform symmetric encryption of the string.
-            RijndaelManaged RijndaelCSP = new RijndaelManaged();
-            RijndaelCSP.IV = keyProps.InitialVector;
-            RijndaelCSP.Key = keyProps.EncryptionKey;
-            RijndaelCSP.Mode = CipherMode.CBC;
+            RijndaelManaged rijndael = new RijndaelManaged();
+            rijndael.IV = keyProps.InitialVector;
+            rijndael.Key = keyProps.EncryptionKey;
+            rijndael.Mode = CipherMode.CBC;
 
             MemoryStream memoryStream = new MemoryStream();
 
             // Create a CryptoStream using the MemoryStream and the passed key and initialization vector.
             // The array is now a cyphered one.
-            CryptoStream cryptStream = new CryptoStream(memoryStream, RijndaelCSP.CreateEncryptor(), CryptoStreamMode.Write);
+            CryptoStream cryptStream = new CryptoStream(memoryStream, rijndael.CreateEncryptor(), CryptoStreamMode.Write);
             cryptStream.Write(source, 0, source.Length);
             cryptStream.FlushFinalBlock();
             result = memoryStream.ToArray();
@@ -134,10 +134,10 @@ namespace CyreZo
             byte[] result = null;
 
             // Create an instance of Rijndael to perform symmetric encryption of the string.
-            RijndaelManaged RijndaelCSP = new RijndaelManaged();
-            RijndaelCSP.IV = keyProps.InitialVector;
-            RijndaelCSP.Key = keyProps.EncryptionKey;
-            RijndaelCSP.Mode = CipherMode.CBC;
+            RijndaelManaged rijndael = new RijndaelManaged();
+            rijndael.IV = keyProps.InitialVector;
+            rijndael.Key = keyProps.EncryptionKey;
+            rijndael.Mode = CipherMode.CBC;
 
             MemoryStream memoryStream = new MemoryStream(source);
 
@@ -146,7 +146,7 @@ namespace CyreZo
             // So I just need to read.
             // The source passed to the method constructor is an encrypted array of bytes.
             // At the end the expected result is an unmodified array of bytes in result.
-            CryptoStream cryptStream = new CryptoStream(memoryStream, RijndaelCSP.CreateDecryptor(), CryptoStreamMode.Read);
+            CryptoStream cryptStream = new CryptoStream(memoryStream, rijndael.CreateDecryptor(), CryptoStreamMode.Read);
             result = new byte[source.Length];
             int total = 0;
             int read;
@@ -746,12 +746,12 @@ namespace CyreZo
             HashesCollection.Save(targetPath, hashValues, symmKey);
             byte[] encryptedIV = this.encryptUsingAsymmKey(publicKey, symmKey.IV);
 
-            byte[] encryptedSR = this.encryptUsingAsymmKey(publicKey, symmKey.Key);
+            byte[] encryptedKey = this.encryptUsingAsymmKey(publicKey, symmKey.Key);
 
             // Save decrypting parameters
             StreamWriter writer = new StreamWriter(Path.Combine(targetPath, "SK.bdt"), false, Encoding.ASCII);
             writer.WriteLine(Convert.ToBase64String(encryptedIV, 0, encryptedIV.Length));
-            writer.WriteLine(Convert.ToBase64String(encryptedSR, 0, encryptedSR.Length));
+            writer.WriteLine(Convert.ToBase64String(encryptedKey, 0, encryptedKey.Length));
             writer.Close();
         }
 
@@ -764,14 +764,14 @@ namespace CyreZo
             // Load decrypting parameters
             StreamReader reader = new StreamReader(Path.Combine(sourcePath, "SK.bdt"), Encoding.ASCII);
             byte[] encryptedIV;
-            byte[] encryptedSR;
+            byte[] encryptedKey;
             try
             {
                 encryptedIV = Convert.FromBase64String(reader.ReadLine());
-                encryptedSR = Convert.FromBase64String(reader.ReadLine());
+                encryptedKey = Convert.FromBase64String(reader.ReadLine());
 
                 encryptedIV = this.decryptUsingAsymmKey(privateKey, encryptedIV);
-                encryptedSR = this.decryptUsingAsymmKey(privateKey, encryptedSR);
+                encryptedKey = this.decryptUsingAsymmKey(privateKey, encryptedKey);
             }
             finally
             {
@@ -780,7 +780,7 @@ namespace CyreZo
 
             RijndaelManaged symmKey = new RijndaelManaged();
             symmKey.IV = encryptedIV;
-            symmKey.Key = encryptedSR;
+            symmKey.Key = encryptedKey;
 
             keys = KeysCollection.Load(sourcePath, symmKey);
             hashValues = HashesCollection.Load(sourcePath, symmKey);
