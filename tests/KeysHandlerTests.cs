@@ -10,7 +10,7 @@ using Xunit;
 namespace CyreZo.Tests
 {
     /// <summary>
-    /// One test a job of KeysHandler and KeyProperties, then the rules they rest on
+    /// Tests of KeysHandler and KeyProperties: keys, ciphers, hashes and collections, and the rules they rest on
     /// </summary>
     public class KeysHandlerTests : IDisposable
     {
